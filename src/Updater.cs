@@ -2,13 +2,15 @@ using System;
 using System.Configuration;
 using System.IO;
 using System.Net;
+using System.Security.Cryptography;
 using System.Threading;
 
 namespace EZmic
 {
     /// <summary>Mise a jour en arriere-plan : le flux (appSettings "UpdateFeed" de App.config,
-    /// vide = aucune verification) donne version.txt et EZMicSetup.exe ; l'installeur
-    /// telecharge attend dans %LOCALAPPDATA%\EZMic\update. Aucun type WPF ici.</summary>
+    /// vide = aucune verification) donne version.txt, EZMicSetup.exe et EZMicSetup.exe.sig,
+    /// sa signature RSA SHA-256 par la cle publique "UpdateKey" ; l'installeur verifie
+    /// attend dans %LOCALAPPDATA%\EZMic\update. Aucun type WPF ici.</summary>
     public static class Updater
     {
         public static event Action Changed;
@@ -33,12 +35,14 @@ namespace EZmic
             string feed = ConfigurationManager.AppSettings["UpdateFeed"];
             if (string.IsNullOrEmpty(feed))
                 return;
-            ThreadPool.QueueUserWorkItem(delegate { Check(feed); });
+            string key = ConfigurationManager.AppSettings["UpdateKey"];
+            ThreadPool.QueueUserWorkItem(delegate { Check(feed, key); });
         }
 
         /// <summary>Telecharge l'installeur si le flux annonce une version plus recente que le
-        /// moteur en place ; un echec est journalise et laisse ReadyVersion a null.</summary>
-        public static void Check(string feed)
+        /// moteur en place et qu'il porte la signature de la cle (XML RSAKeyValue) ; un echec
+        /// est journalise et laisse ReadyVersion a null.</summary>
+        public static void Check(string feed, string key)
         {
             string root = feed.TrimEnd('/') + "/";
             try
@@ -49,8 +53,15 @@ namespace EZmic
                     Version installed = UpdateCore.InstalledVersion(Path.Combine(AppDir, "EZMicServer.exe"));
                     if (installed != null && offered <= installed)
                         return;
+                    byte[] setup = web.DownloadData(root + "EZMicSetup.exe");
+                    using (var rsa = new RSACryptoServiceProvider())
+                    {
+                        rsa.FromXmlString(key);
+                        if (!rsa.VerifyData(setup, "SHA256", web.DownloadData(root + "EZMicSetup.exe.sig")))
+                            throw new CryptographicException("signature de l'installeur invalide");
+                    }
                     Directory.CreateDirectory(Path.GetDirectoryName(InstallerPath));
-                    web.DownloadFile(root + "EZMicSetup.exe", InstallerPath);
+                    File.WriteAllBytes(InstallerPath, setup);
                     ReadyVersion = offered.ToString();
                 }
             }

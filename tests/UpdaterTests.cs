@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Security.Cryptography;
+using System.Text;
 using Xunit;
 
 namespace EZmic.Tests
@@ -18,17 +20,26 @@ namespace EZmic.Tests
             PlaceEngine();
             string feed = Path.Combine(Path.GetTempPath(), "feed-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(feed);
-            File.WriteAllText(Path.Combine(feed, "EZMicSetup.exe"), "installer");
+            var maker = new RSACryptoServiceProvider(2048);
+            string key = maker.ToXmlString(false);
+            File.WriteAllBytes(Path.Combine(feed, "EZMicSetup.exe.sig"), maker.SignData(Encoding.UTF8.GetBytes("installer"), "SHA256"));
             int changed = 0;
             Updater.Changed += () => changed++;
 
             File.WriteAllText(Path.Combine(feed, "version.txt"), "1.0.0\n");
-            Updater.Check(new Uri(feed).AbsoluteUri);
+            Updater.Check(new Uri(feed).AbsoluteUri, key);
             Assert.Null(Updater.ReadyVersion);
             Assert.Equal(0, changed);
 
             File.WriteAllText(Path.Combine(feed, "version.txt"), "1.2.0\n");
-            Updater.Check(new Uri(feed).AbsoluteUri);
+            // An installer that is not the one signed is not kept.
+            File.WriteAllText(Path.Combine(feed, "EZMicSetup.exe"), "installer, altered");
+            Updater.Check(new Uri(feed).AbsoluteUri, key);
+            Assert.Null(Updater.ReadyVersion);
+            Assert.Equal(0, changed);
+
+            File.WriteAllText(Path.Combine(feed, "EZMicSetup.exe"), "installer");
+            Updater.Check(new Uri(feed).AbsoluteUri, key);
             Assert.Equal("1.2.0", Updater.ReadyVersion);
             Assert.Equal(1, changed);
             Assert.Equal("installer", File.ReadAllText(Path.Combine(
