@@ -39,7 +39,7 @@ namespace EZmic
         private int heardFrames;
         private bool setupShown = !FirstSetup.Done;
 
-        // N.2: editing the access code: false while one is saved and shown as digits.
+        // Editing the access code: false while one is saved and shown as digits.
         private bool pinEditing;
         private bool pinShown;
         private string pinLocalError;
@@ -475,7 +475,7 @@ namespace EZmic
         }
 
         /// <summary>
-        /// Session N.2: the access code's box. "Four to eight digits" is the app's own rule
+        /// The access code's box. "Four to eight digits" is the app's own rule
         /// for a saved code (App.SanitizedPin).
         /// </summary>
         private void RefreshPin()
@@ -726,7 +726,7 @@ namespace EZmic
                 QrPlaceholder.Visibility = Visibility.Visible;
             }
 
-            // The guide's version shows no password (A7.1): the code lives in "Parler en
+            // The guide's version shows no password: the code lives in "Parler en
             // direct" much further down, a screenful away from this card.
             PayloadText.Text = App.WithoutAccessCode(payload) ?? "";
             CopyButton.IsEnabled = !string.IsNullOrEmpty(payload);
