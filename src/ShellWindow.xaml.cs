@@ -313,7 +313,7 @@ namespace EZmic
         }
 
         /// <summary>
-        /// The setup walk-through (VISION.md, "Parcours d'disbarquement"): three concrete proofs,
+        /// The setup walk-through (VISION.md, "Parcours d'embarquement"): three concrete proofs,
         /// each ticked when it happens, and once all three have been seen at least once since the
         /// window opened the panel folds itself away (during first setup). Remembered as done.
         /// </summary>
