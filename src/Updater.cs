@@ -53,10 +53,11 @@ namespace EZmic
                     Version installed = UpdateCore.InstalledVersion(Path.Combine(AppDir, "EZMicServer.exe"));
                     if (installed != null && offered <= installed)
                         return;
-                    byte[] setup = web.DownloadData(root + "EZMicSetup.exe");
+                    byte[] setup;
                     using (var rsa = new RSACryptoServiceProvider())
                     {
                         rsa.FromXmlString(key);
+                        setup = web.DownloadData(root + "EZMicSetup.exe");
                         if (!rsa.VerifyData(setup, "SHA256", web.DownloadData(root + "EZMicSetup.exe.sig")))
                             throw new CryptographicException("signature de l'installeur invalide");
                     }
